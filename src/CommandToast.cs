@@ -136,7 +136,7 @@ namespace CommandMoment
             var fontSize = HostUtils.RunningOnWindows ? WindowsScaled(36) : MacScaled(26);
             var cardHeight = HostUtils.RunningOnWindows ? WindowsScaled(WindowsCardHeight) : MacScaled(CardHeight);
             var shadowSize = HostUtils.RunningOnWindows ? WindowsScaled(ShadowSize) : MacScaled(ShadowSize);
-            _currentFont = Fonts.Monospace(fontSize, FontStyle.Bold);
+            _currentFont = new Font(FontFamilies.Monospace, fontSize, FontStyle.Bold);
             _currentFontSize = fontSize;
             _background = new Drawable();
             _background.Paint += PaintBackground;
@@ -254,6 +254,8 @@ namespace CommandMoment
                 main.LocationChanged -= OnMainWindowChanged;
                 main.SizeChanged -= OnMainWindowChanged;
                 _currentIcon?.Dispose();
+                _currentFont?.Dispose();
+                foreach (var font in _retiredFonts) font.Dispose();
                 _window.Close();
                 _holdTimer.Dispose();
                 _resizeTimer.Dispose();
@@ -407,7 +409,9 @@ namespace CommandMoment
             var size = HostUtils.RunningOnWindows ? WindowsScaled(36) : MacScaled(26);
             if (_currentFont != null && _currentFontSize == size) return;
             var retired = _currentFont;
-            _currentFont = Fonts.Monospace(size, FontStyle.Bold);
+            // A font of the card's own, not the shared one that Fonts.Monospace caches, because the
+            // card disposes the fonts it retires.
+            _currentFont = new Font(FontFamilies.Monospace, size, FontStyle.Bold);
             _currentFontSize = size;
             _name.Font = _currentFont;
             RetireFont(retired);
@@ -481,10 +485,9 @@ namespace CommandMoment
         private void RetireFont(Font font)
         {
             if (font == null) return;
-            // On macOS retired fonts are only added and never disposed here; Dispose on macOS does
-            // not free this list either.
+            // As with icons on Windows, the queue keeps the last eight retired fonts on both
+            // systems; the oldest is disposed when a ninth is added, and Dispose frees the rest.
             _retiredFonts.Add(font);
-            if (!HostUtils.RunningOnWindows) return;
             if (_retiredFonts.Count <= 8) return;
             _retiredFonts[0].Dispose();
             _retiredFonts.RemoveAt(0);
