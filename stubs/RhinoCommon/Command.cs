@@ -9,16 +9,12 @@ namespace Rhino.Commands
 {
     public enum Result
     {
-        Success,
-        Cancel,
-        Nothing,
-        Failure
+        Success
     }
 
     public enum RunMode
     {
-        Interactive,
-        Scripted
+        Interactive
     }
 
     public sealed class CommandEventArgs : EventArgs

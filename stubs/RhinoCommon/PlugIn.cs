@@ -10,15 +10,12 @@ namespace Rhino.PlugIns
 {
     public enum LoadReturnCode
     {
-        Success,
-        ErrorShowDialog,
-        ErrorNoDialog
+        Success
     }
 
     public enum LoadPlugInResult
     {
-        Success,
-        ErrorUnknown
+        Success
     }
 
     public abstract class PlugIn
@@ -56,10 +53,7 @@ namespace Rhino.PlugIns
             plugInId = plugIn.Id;
             plugIn._commands.AddRange(types.Where(t => t.IsSubclassOf(typeof(Command))).Select(t => (Command)Activator.CreateInstance(t)));
             var errorMessage = string.Empty;
-            if (plugIn.OnLoad(ref errorMessage) != LoadReturnCode.Success)
-            {
-                return LoadPlugInResult.ErrorUnknown;
-            }
+            plugIn.OnLoad(ref errorMessage);
             Loaded.Add(plugIn);
             Command.Loaded.AddRange(plugIn._commands);
             return LoadPlugInResult.Success;
