@@ -40,9 +40,7 @@ namespace CommandMoment.Tests
         public void OffsetSavedUnderAnotherVersionIsIgnored()
         {
             RhinoCore.DeleteSettings();
-            RhinoSession.Settings.SetInteger("ToastOffsetX", 50);
-            RhinoSession.Settings.SetInteger("ToastOffsetY", 50);
-            RhinoSession.Settings.SetInteger("ToastPositionVersion", 3);
+            RhinoSession.SaveOffset(50, 50, 3);
             using var rhino = new RhinoSession(windows: false);
             rhino.Run("Line");
             Assert.Equal(RhinoSession.DefaultPlace(new Size(246, 78)), RhinoSession.Card.Location);
@@ -53,15 +51,13 @@ namespace CommandMoment.Tests
         public void WindowsUsesASavedPlaceOnlyWhileItOverlapsTheMainWindow()
         {
             RhinoCore.DeleteSettings();
-            RhinoSession.Settings.SetInteger("ToastPositionVersion", 4);
-            RhinoSession.Settings.SetInteger("ToastOffsetY", 50);
-            RhinoSession.Settings.SetInteger("ToastOffsetX", 100);
+            RhinoSession.SaveOffset(100, 50, 4);
             using (var rhino = new RhinoSession(windows: true))
             {
                 rhino.Run("Line");
                 Assert.Equal(new Point(RhinoSession.Main.Right - 100 - 143, RhinoSession.Main.Y + 50), RhinoSession.Card.Location);
             }
-            RhinoSession.Settings.SetInteger("ToastOffsetX", -5000);
+            RhinoSession.SaveOffset(-5000, 50, 4);
             using (var rhino = new RhinoSession(windows: true))
             {
                 rhino.Run("Line");

@@ -50,6 +50,16 @@ namespace CommandMoment.Tests
             ? new Point(Main.X + (Main.Width - card.Width) / 2, Main.Y + 78)
             : new Point(Main.X + (Main.Width - card.Width) / 2, Main.Y + (Main.Height - card.Height) / 2);
 
+        /// <summary>
+        /// Saves the card's place as the plug-in does, under the given version.
+        /// </summary>
+        internal static void SaveOffset(int x, int y, int version)
+        {
+            Settings.SetInteger("ToastOffsetX", x);
+            Settings.SetInteger("ToastOffsetY", y);
+            Settings.SetInteger("ToastPositionVersion", version);
+        }
+
         internal static int SavedInteger(string key) => Settings.TryGetInteger(key, out var value) ? value : int.MinValue;
 
         internal static RhinoSession Fresh(bool windows, bool cardOn = true)

@@ -70,11 +70,11 @@ namespace Eto.Headless
             }
             if (changed && name == "Size" && Widget is Control control)
             {
-                ((Control.ICallback)((ICallbackSource)control).Callback).OnSizeChanged(control, EventArgs.Empty);
+                CallbackOf<Control.ICallback>(control).OnSizeChanged(control, EventArgs.Empty);
             }
             if (changed && name == "Location" && Widget is Window window)
             {
-                ((Window.ICallback)((ICallbackSource)window).Callback).OnLocationChanged(window, EventArgs.Empty);
+                CallbackOf<Window.ICallback>(window).OnLocationChanged(window, EventArgs.Empty);
             }
         }
 
@@ -91,7 +91,7 @@ namespace Eto.Headless
             }
             if (DateTime.UtcNow < _due) return;
             _due = DateTime.UtcNow.AddSeconds(timer.Interval);
-            ((UITimer.ICallback)((ICallbackSource)timer).Callback).OnElapsed(timer, EventArgs.Empty);
+            CallbackOf<UITimer.ICallback>(timer).OnElapsed(timer, EventArgs.Empty);
         }
 
         protected override object Invoke(MethodInfo method, object[] args)
@@ -137,6 +137,11 @@ namespace Eto.Headless
             }
             return Default(method.ReturnType);
         }
+
+        /// <summary>
+        /// What a platform calls to raise a widget's events.
+        /// </summary>
+        internal static T CallbackOf<T>(Widget widget) => (T)((ICallbackSource)widget).Callback;
 
         private static object Default(Type type) =>
             type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;

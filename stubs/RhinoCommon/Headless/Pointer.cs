@@ -42,7 +42,7 @@ namespace Eto.Headless
             var control = HeadlessPlatform.Current.Captured ?? ControlAt(position);
             if (control == null) return;
             var e = new MouseEventArgs(Mouse.Buttons, Keys.None, position - ScreenOrigin(control));
-            raise((Control.ICallback)((ICallbackSource)control).Callback, control, e);
+            raise(HeadlessHandler.CallbackOf<Control.ICallback>(control), control, e);
         }
 
         /// <summary>
