@@ -747,8 +747,10 @@ namespace CommandMoment
             }
             else
             {
-                // Without a matching version, the current one is written so that offsets saved
-                // from now on are accepted; any old offsets are left in place but unused.
+                // Without a matching version, any old offsets are removed and the current version
+                // is written, so that only offsets saved from now on are accepted.
+                settings.DeleteItem("ToastOffsetX");
+                settings.DeleteItem("ToastOffsetY");
                 settings.SetInteger("ToastPositionVersion", PositionSettingsVersion);
             }
         }

@@ -172,16 +172,15 @@ internal sealed class EtoCommandToast : ICommandToast
         var scale = (float)_userScale;
         e.Graphics.Clear(CardColor);
 
-        if (_iconImage is null)
-        {
-            return;
-        }
-
         var iconSize = Math.Max(24, (int)Math.Round(40 * scale));
         var iconX = Math.Max(6, (int)Math.Round(8 * scale));
-        var iconY = Math.Max(0, (_surface.Height - iconSize) / 2);
-        e.Graphics.ImageInterpolation = ImageInterpolation.High;
-        e.Graphics.DrawImage(_iconImage, new RectangleF(iconX, iconY, iconSize, iconSize));
+        // Without an icon the name is still drawn, in the same place.
+        if (_iconImage is not null)
+        {
+            var iconY = Math.Max(0, (_surface.Height - iconSize) / 2);
+            e.Graphics.ImageInterpolation = ImageInterpolation.High;
+            e.Graphics.DrawImage(_iconImage, new RectangleF(iconX, iconY, iconSize, iconSize));
+        }
 
         var textX = iconX + iconSize + Math.Max(6, (int)Math.Round(8 * scale));
         using var font = new Font(SystemFont.Bold, Math.Max(9, 14 * scale));
@@ -354,6 +353,11 @@ internal sealed class EtoCommandToast : ICommandToast
         if (_surface.IsMouseCaptured)
         {
             _surface.ReleaseMouseCapture();
+        }
+        // A fade-out that the press cancelled starts again, so the card still hides.
+        if (_hideWhenFinished)
+        {
+            HideAnimated();
         }
         e.Handled = true;
     }

@@ -389,6 +389,9 @@ namespace CommandMoment
 
             if (sender is Control control && control.IsMouseCaptured)
                 control.ReleaseMouseCapture();
+            // A hiding slide that the press stopped starts again, so the card still hides.
+            if (_hideAfterSlide)
+                BeginHide();
             e.Handled = true;
         }
 

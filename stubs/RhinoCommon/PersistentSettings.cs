@@ -16,6 +16,8 @@ namespace Rhino
 
         public void SetDouble(string key, double value) => _values[key] = value;
 
+        public void DeleteItem(string key) => _values.Remove(key);
+
         private bool TryGet<T>(string key, out T value)
         {
             var found = _values.TryGetValue(key, out var stored) && stored is T;

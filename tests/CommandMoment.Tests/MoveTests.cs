@@ -41,10 +41,18 @@ namespace CommandMoment.Tests
         {
             RhinoCore.DeleteSettings();
             RhinoSession.SaveOffset(50, 50, 3);
-            using var rhino = new RhinoSession(windows: false);
-            rhino.Run("Line");
-            Assert.Equal(RhinoSession.DefaultPlace(new Size(246, 78)), RhinoSession.Card.Location);
-            Assert.Equal(4, RhinoSession.SavedInteger("ToastPositionVersion"));
+            using (var rhino = new RhinoSession(windows: false))
+            {
+                rhino.Run("Line");
+                Assert.Equal(RhinoSession.DefaultPlace(new Size(246, 78)), RhinoSession.Card.Location);
+                Assert.Equal(4, RhinoSession.SavedInteger("ToastPositionVersion"));
+            }
+            // With no drag in between, a later session must not take the old offsets for version 4.
+            using (var rhino = new RhinoSession(windows: false))
+            {
+                rhino.Run("Line");
+                Assert.Equal(RhinoSession.DefaultPlace(new Size(246, 78)), RhinoSession.Card.Location);
+            }
         }
 
         [Fact]
