@@ -1,4 +1,3 @@
-using Rhino;
 using Rhino.Commands;
 using Rhino.PlugIns;
 

@@ -12,7 +12,7 @@ namespace CommandMoment
         internal static bool Enabled { get; private set; }
         internal static void Initialize()
         {
-            RhinoApp.InvokeOnUiThread((System.Func<ICommandToast>)EnsureToast);
+            RhinoApp.InvokeOnUiThread(EnsureToast);
         }
 
         internal static void SetEnabled(bool enabled)
@@ -41,11 +41,11 @@ namespace CommandMoment
             }
 
             RhinoApp.InvokeOnUiThread(
-                (System.Action)(() =>
+                () =>
                 {
                     EnsureToast();
                     (state == null ? (System.Action)_toast.HideAnimated : () => _toast.ShowCommand(state))();
-                }));
+                });
         }
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace CommandMoment
         /// </summary>
         internal static void Shutdown()
         {
-            RhinoApp.InvokeOnUiThread((System.Action)(() => { _toast?.Dispose(); _toast = null; }));
+            RhinoApp.InvokeOnUiThread(() => { _toast?.Dispose(); _toast = null; });
         }
 
         /// <summary>

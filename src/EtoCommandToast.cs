@@ -1,9 +1,7 @@
-using System.Reflection;
 using Eto;
 using Eto.Drawing;
 using Eto.Forms;
 using Rhino;
-using Rhino.Commands;
 using Rhino.Runtime;
 using Rhino.UI;
 
