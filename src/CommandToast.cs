@@ -378,12 +378,12 @@ namespace CommandMoment
             var shadowSize = HostUtils.RunningOnWindows ? WindowsScaled(ShadowSize) : ShadowSize;
             var cardWidth = drawable.Width - shadowSize;
             var border = HostUtils.RunningOnWindows ? WindowsScaled(2) : 2;
-            var inset2 = System.Math.Max(1, border / 2);
+            var borderInset = System.Math.Max(1, border / 2);
             e.Graphics.Clear(ShadowDark);
             e.Graphics.FillRectangle(CardColor, 0, 0, cardWidth, cardHeight);
             using (var pen = new Pen(Ink, border))
             {
-                e.Graphics.DrawRectangle(pen, inset2, inset2, System.Math.Max(1, cardWidth - inset2 * 2), System.Math.Max(1, cardHeight - inset2 * 2));
+                e.Graphics.DrawRectangle(pen, borderInset, borderInset, System.Math.Max(1, cardWidth - borderInset * 2), System.Math.Max(1, cardHeight - borderInset * 2));
             }
         }
 
@@ -611,11 +611,11 @@ namespace CommandMoment
             // The pointer motion is projected onto the window's diagonal. Dragging the corner by
             // the full diagonal doubles the scale. For example, from 300x80 a move of (300, 80)
             // gives progress 1, so the scale becomes 2x, clamped to 1.5.
-            var projection = _resizeWindowOrigin.Width * _resizeWindowOrigin.Width +
-                             _resizeWindowOrigin.Height * _resizeWindowOrigin.Height;
-            var progress = projection <= 0
+            var lengthSquared = _resizeWindowOrigin.Width * _resizeWindowOrigin.Width +
+                                _resizeWindowOrigin.Height * _resizeWindowOrigin.Height;
+            var progress = lengthSquared <= 0
                 ? 0f
-                : (deltaX * _resizeWindowOrigin.Width + deltaY * _resizeWindowOrigin.Height) / projection;
+                : (deltaX * _resizeWindowOrigin.Width + deltaY * _resizeWindowOrigin.Height) / lengthSquared;
             _macScale = System.Math.Clamp(
                 _resizeScaleOrigin * (1f + progress), MinimumScale, MaximumScale);
             var cardWidth = System.Math.Clamp(130 + _name.Text.Length * 16, 240, 640);

@@ -197,10 +197,10 @@ internal sealed class EtoCommandToast : ICommandToast
 
         // The new image is assigned before the old one is disposed, so a paint never uses a
         // disposed image.
-        var icon = _iconImage;
+        var previousIcon = _iconImage;
         _iconImage = RhinoCommandIconProvider.Get(_currentState, 32);
         _iconCommandId = _currentState.CommandId;
-        icon?.Dispose();
+        previousIcon?.Dispose();
         _surface.Invalidate();
     }
 
