@@ -159,10 +159,9 @@ internal sealed class EtoCommandToast : ICommandToast
         var mainBounds = RhinoEtoApp.MainWindow.Bounds;
         // A dragged position wins. Otherwise the card is centred horizontally on the main window,
         // 78 units below its top.
-        var location = _customLocation ?? new Point(
+        _window.Location = _customLocation ?? new Point(
             mainBounds.X + Math.Max(0, (mainBounds.Width - windowSize.Width) / 2),
             mainBounds.Y + 78);
-        _window.Location = location;
     }
 
     private void PaintSurface(object? sender, PaintEventArgs e)
@@ -395,10 +394,9 @@ internal sealed class EtoCommandToast : ICommandToast
         }
 
         var pointer = Mouse.Position;
-        var location = new Point(
+        _window.Location = new Point(
             (int)Math.Round(_dragWindowOrigin.X + pointer.X - _dragPointerOrigin.X),
             (int)Math.Round(_dragWindowOrigin.Y + pointer.Y - _dragPointerOrigin.Y));
-        _window.Location = location;
     }
 
     private bool IsResizeArea(PointF point)

@@ -191,11 +191,10 @@ namespace CommandMoment
             {
                 // The new font is assigned before the old one is disposed, so the label never
                 // holds a font that has already been disposed.
-                Font font = Fonts.Monospace(fontSize, FontStyle.Bold);
                 Font oldFont = _currentFont;
-                _currentFont = font;
+                _currentFont = Fonts.Monospace(fontSize, FontStyle.Bold);
                 _currentFontSize = fontSize;
-                _name.Font = font;
+                _name.Font = _currentFont;
                 oldFont?.Dispose();
             }
             // The label takes up the card's width to the right of the icon column. The width is
@@ -452,7 +451,7 @@ namespace CommandMoment
         {
             // A position saved or dragged by the user always wins over the computed default.
             if (_customLocation.HasValue)
-                return _customLocation.GetValueOrDefault();
+                return _customLocation.Value;
 
             Rectangle bounds = RhinoEtoApp.MainWindow.Bounds;
             // The default is centered horizontally on the main window, with a fixed unscaled
@@ -490,8 +489,7 @@ namespace CommandMoment
 
         private static void SaveScale(double scale)
         {
-            PersistentSettings settings = CommandMomentPlugin.Instance?.Settings;
-            settings?.SetDouble("ToastScale", scale);
+            CommandMomentPlugin.Instance?.Settings.SetDouble("ToastScale", scale);
         }
     }
 }
