@@ -7,8 +7,7 @@ using Xunit;
 namespace CommandMoment.Tests
 {
     /// <summary>
-    /// Jobs 5 and 7: dragging the card, the place it keeps, and the Mac card following the main
-    /// window.
+    /// Dragging the card, the place it keeps, and the Mac card following the main window.
     /// </summary>
     public class MoveTests
     {

@@ -5,7 +5,7 @@ using Xunit;
 namespace CommandMoment.Tests
 {
     /// <summary>
-    /// Jobs 1 and 2: loading and unloading the plug-in, and its CommandMoment command.
+    /// Loading and unloading the plug-in, and its CommandMoment command.
     /// </summary>
     public class PlugInTests
     {

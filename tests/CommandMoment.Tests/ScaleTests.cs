@@ -10,7 +10,7 @@ using Xunit;
 namespace CommandMoment.Tests
 {
     /// <summary>
-    /// Job 6: scaling the card on each path, the saved scale, and the fonts that scaling makes.
+    /// Scaling the card on each path, the saved scale, and the fonts that scaling makes.
     /// </summary>
     public class ScaleTests
     {

@@ -8,8 +8,8 @@ using Xunit;
 namespace CommandMoment.Tests
 {
     /// <summary>
-    /// Jobs 3 and 4: the card shows the running command on each path, and hides when the last one
-    /// ends, no sooner than 2 s after it was shown.
+    /// The card shows the running command on each path, and hides when the last one ends, no
+    /// sooner than 2 s after it was shown.
     /// </summary>
     public class ShowAndHideTests
     {
